@@ -17,11 +17,11 @@ namespace DiskReport;
 public static class ExportService
 {
     /// <summary>
-    /// Top-level partitions count when they are directories whose check state is not Off, so partly
+    /// Top-level partitions count when they are directories whose check state is not None, so partly
     /// selected partitions are included.
     /// </summary>
     public static List<FsNode> SelectedPartitions()
-        => Store.Instance.RootNode.ChildNodes.Where(n => n.IsDir && n.State != CheckState.Off).ToList();
+        => Store.Instance.RootNode.ChildNodes.Where(n => n.IsDir && n.State != TriState.None).ToList();
 
     // Direct children of a selected directory that are themselves selected.
     private static IEnumerable<FsNode> EnumerateSelectedChildren(FsNode dir)
@@ -75,7 +75,7 @@ public static class ExportService
         {
             // Directories are yielded when fully or partly checked, because a partial folder may
             // still hold checked descendants; files must be checked themselves.
-            if (c.IsDir) { if (c.State != CheckState.Off) yield return c; }
+            if (c.IsDir) { if (c.State != TriState.None) yield return c; }
             else if (c.Checked) yield return c;
         }
     }
@@ -281,7 +281,7 @@ public static class ExportService
             // hx: head bytes as hex
             string hxStr = n.HdrBytes == null || n.HdrBytes.Length == 0 ? null : Util.BytesToHex(n.HdrBytes, n.HdrBytes.Length);
             if (hxStr == null) sb.Append("null"); else sb.Append(JsonStr(hxStr)); sb.Append(',');
-            string hrStr = n.HdrSt == (sbyte)HdrStatus.Fake ? n.HdrReason : null;
+            string hrStr = n.HdrSt == (sbyte)HdrStatus.Fail ? n.HdrReason : null;
             if (hrStr == null) sb.Append("null"); else sb.Append(JsonStr(hrStr)); sb.Append(',');
             sb.Append(JsonStr(iconKey)); sb.Append(',');   // ic
             // Creation time is emitted only when requested; otherwise it is always 0.
@@ -317,7 +317,7 @@ public static class ExportService
             if (headerScope != 0 && childDepth > 1) return;
             List<FsNode> todo = null;
             foreach (var k in kids)
-                if (!k.IsDir && k.HdrSt == (sbyte)HdrStatus.Unknown && SignatureStore.Cache.Get(k.FullPath) == null)
+                if (!k.IsDir && k.HdrSt == (sbyte)HdrStatus.Unchecked && SignatureStore.Cache.Get(k.FullPath) == null)
                     (todo ??= new List<FsNode>()).Add(k);
             if (todo == null || todo.Count < 4) return;   // not worth a thread pool for a handful of files
 
@@ -347,7 +347,7 @@ public static class ExportService
         w.Write(",\"lu\":"); w.Write(string.IsNullOrEmpty(brandUrl) ? "null" : JsonStr(brandUrl));
         w.Write(",\"v\":"); w.Write(JsonStr(AppInfo.VersionText));
         w.Write(",\"si\":[");
-        w.Write(JsonStr("https://www.vendor.example"));
+        w.Write(JsonStr(AppInfo.SiteUrl));
         w.Write("]");
         w.Write(",\"s\":{");
         bool first = true;

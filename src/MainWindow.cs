@@ -187,6 +187,8 @@ namespace DiskReport
             if (_current is null) { List.ItemsSource = null; return; }
             SortCurrent();
             List.ItemsSource = _current.ChildNodes;
+            // The same list may already be the source, so the view is refreshed to show the new order.
+            List.Items.Refresh();
         }
 
         private void List_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -247,13 +249,22 @@ namespace DiskReport
                 _ => (a, b) => 0
             };
             var list = _current.ChildNodes;
-            // This reorders the node's own ChildNodes list, which the tree template also binds to.
+            // This reorders the node's own ChildNodes list in place.
             list.Sort(c);
             // Descending order is the ascending sort reversed in place.
             if (_sortDir == ListSortDirection.Descending) list.Reverse();
         }
 
         // --- контекстное меню ---
+
+        /// <summary>Ближайший предок типа T в визуальном дереве (или null).</summary>
+        private static T FindAncestor<T>(DependencyObject d) where T : DependencyObject
+        {
+            // Text runs are not visuals, so they step up through the logical tree.
+            while (d != null && d is not T)
+                d = d is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            return d as T;
+        }
 
         /// <summary>Выделяет под курсором пункт дерева (только ПКМ) — для маркировки в меню.</summary>
         private void Tree_RightDown(object sender, MouseButtonEventArgs e)

@@ -7,3 +7,13 @@ namespace DiskReport;
 public enum HdrStatus : sbyte { Unchecked = -1, Fail = 0, Pass = 1, Unknown = 2, ReadError = 3 }
 
 public enum TriState { None = 0, Partial = 1, Full = 2 }
+
+/// <summary>
+/// Progress of one export run; Stage is "scan" while counting and "write" while writing reports.
+/// </summary>
+public sealed class ExportProgress
+{
+    public string Stage = "scan";
+    public long Total, Done;
+    public string? CurrentPath;
+}

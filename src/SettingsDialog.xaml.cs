@@ -44,6 +44,9 @@ public partial class SettingsDialog : Window
         RbZh.Checked += (_, _) => ApplyLang("zh-TW");
         RbEn.Checked += (_, _) => ApplyLang("en");
         ApplyLanguage();
+        // While open, the dialog follows the previewed language; it stops listening once closed.
+        Loc.LanguageChanged += OnLanguageChanged;
+        Closed += (_, _) => Loc.LanguageChanged -= OnLanguageChanged;
         ApplyLogoEnabledState();
         ShowFavicon(_pendingFav, null);
         TxtLogoUrl.Text = settings.LogoUrl ?? "";
@@ -58,6 +61,8 @@ public partial class SettingsDialog : Window
         _settings.Lang = lang;          // track the previewed language (saved only if user clicks OK)
         Loc.SetLang(lang);
     }
+
+    private void OnLanguageChanged(object? sender, EventArgs e) => ApplyLanguage();
 
     private void ApplyLanguage()
     {
