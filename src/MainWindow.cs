@@ -186,9 +186,9 @@ namespace DiskReport
         {
             if (_current is null) { List.ItemsSource = null; return; }
             SortCurrent();
-            List.ItemsSource = _current.ChildNodes;
-            // The same list may already be the source, so the view is refreshed to show the new order.
-            List.Items.Refresh();
+            // The same list may already be the source; then only its view is refreshed to show the new order.
+            if (ReferenceEquals(List.ItemsSource, _current.ChildNodes)) List.Items.Refresh();
+            else List.ItemsSource = _current.ChildNodes;
         }
 
         private void List_MouseDoubleClick(object sender, MouseButtonEventArgs e)
