@@ -53,6 +53,31 @@ public class SignatureStoreTests
     }
 
     [Fact]
+    public void Link_reason_and_link_texts_are_in_both_tables()
+    {
+        // T falls back to Chinese, so an English text equal to the Chinese one is missing from En.
+        string[] Texts()
+        {
+            var link = Store().Verify(Path.Combine(Dir, "link.png"), false, 0, isLink: true);
+            Assert.Equal(HdrStatus.Unknown, link.Status);
+            return new[] { link.Reason, Loc.T("t_link"), Loc.T("t_link_broken"), Loc.T("hdr_table_outdated") };
+        }
+        var zh = Texts();
+        Loc.SetLang("en");
+        try
+        {
+            var en = Texts();
+            string[] keys = { "hdr_reason_link", "t_link", "t_link_broken", "hdr_table_outdated" };
+            for (int i = 0; i < keys.Length; i++)
+            {
+                Assert.NotEqual(keys[i], zh[i]);
+                Assert.NotEqual(zh[i], en[i]);
+            }
+        }
+        finally { Loc.SetLang("zh-TW"); }
+    }
+
+    [Fact]
     public void Tail_rules_apply_only_to_a_deep_check()
     {
         var store = Store();
