@@ -55,19 +55,21 @@ public class SignatureStoreTests
     [Fact]
     public void Link_reason_and_link_texts_are_in_both_tables()
     {
-        // T falls back to Chinese, so an English text equal to the Chinese one is missing from En.
+        var store = Store();
+        string[] keys = { "hdr_reason_link", "t_link", "t_link_broken", "hdr_table_outdated" };
+        // The first text is the reason Verify gives a link; T falls back to Chinese, so an
+        // English text equal to the Chinese one is missing from En.
         string[] Texts()
         {
-            var link = Store().Verify(Path.Combine(Dir, "link.png"), false, 0, isLink: true);
+            var link = store.Verify(Path.Combine(Dir, "link.png"), false, 0, isLink: true);
             Assert.Equal(HdrStatus.Unknown, link.Status);
-            return new[] { link.Reason, Loc.T("t_link"), Loc.T("t_link_broken"), Loc.T("hdr_table_outdated") };
+            return keys.Skip(1).Select(Loc.T).Prepend(link.Reason).ToArray();
         }
         var zh = Texts();
         Loc.SetLang("en");
         try
         {
             var en = Texts();
-            string[] keys = { "hdr_reason_link", "t_link", "t_link_broken", "hdr_table_outdated" };
             for (int i = 0; i < keys.Length; i++)
             {
                 Assert.NotEqual(keys[i], zh[i]);
