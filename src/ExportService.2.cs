@@ -131,15 +131,15 @@ public static class ExportService
             foreach (var pl in plans)
             {
                 ct.ThrowIfCancellationRequested();
+                outputs.Add(pl.OutPath);
                 // A thread count of 0 or below is raised to 1.
                 WriteHtml(pl.OutPath, pl.Roots, pl.Title, plan.HeaderCheck, plan.HeaderScope, plan.HeaderDeep, plan.LogoUri, plan.FaviconUri, plan.BrandUrl, plan.VerifyThreads < 1 ? 1 : plan.VerifyThreads, plan.IncludeCreate, wpr, progress, ct);
-                outputs.Add(pl.OutPath);
             }
         }
         catch (OperationCanceledException)
         {
-            // Reports finished earlier in this run are deleted before rethrowing, so the caller
-            // still sees the cancellation.
+            // Reports of this run, the half-written one included, are deleted before rethrowing,
+            // so the caller still sees the cancellation.
             foreach (var o in outputs) { try { File.Delete(o); } catch { } }
             throw;
         }

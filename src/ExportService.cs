@@ -164,8 +164,8 @@ public static class ExportService
             }
         }
 
-        // Only files that have been completely written are added here, so on cancellation these
-        // are the paths removed before the exception is rethrown to the caller.
+        // Each file is added before it is written, so on cancellation the finished files and the
+        // half-written one are removed before the exception is rethrown to the caller.
         var written = new List<string>();
         var pr = new ExportProgress { Stage = "write", Total = total };
         try
@@ -173,10 +173,10 @@ public static class ExportService
             foreach (var (roots, path, title) in work)
             {
                 ct.ThrowIfCancellationRequested();
+                written.Add(path);
                 // A thread count below 1 is raised to 1; 1 also turns off the parallel prefetch
                 // inside WriteHtml.
                 WriteHtml(path, roots, title, plan.HeaderCheck, plan.HeaderScope, plan.HeaderDeep, plan.LogoUri, plan.FaviconUri, plan.BrandUrl, plan.VerifyThreads < 1 ? 1 : plan.VerifyThreads, plan.IncludeCreate, pr, progress, ct);
-                written.Add(path);
             }
         }
         catch (OperationCanceledException)

@@ -105,9 +105,9 @@ namespace DiskReport
         // 此列是否完整勾選（State 為 Full）。
         public bool IsRowChecked => State == TriState.Full;
         /// <summary>
-        /// 此資料夾的子項是否（遞迴）全部已選；未展開的資料夾沒有子項 → 視為全選。檔案看自己的 Checked。
+        /// 此資料夾的子項是否（遞迴）全部已選；未展開的資料夾沒有子項 → 看自己的 Checked。檔案看自己的 Checked。
         /// </summary>
-        private bool SubtreeFullySelected => IsDir
+        private bool SubtreeFullySelected => IsDir && Materialized
             ? ChildNodes.All(c => c.SubtreeFullySelected)
             : Checked;                           // 檔案 = 自己有沒有選
 
@@ -193,8 +193,8 @@ namespace DiskReport
             // 重算祖先的 AllSubtree：已展開者看子項是否（遞迴）全部已選。
             for (var n = Parent; n is not null && n.IsDir; n = n.Parent)
             {
-                // Unexpanded subfolders have no ChildNodes, so they count as fully selected here.
-                // An ancestor turns Full again once every loaded file below it is ticked.
+                // Unexpanded subfolders have no ChildNodes, so their own tick counts here. An
+                // ancestor turns Full again once everything loaded below it is ticked.
                 if (n.Materialized)
                     n.AllSubtree = n.ChildNodes.All(c => c.SubtreeFullySelected);
                 n.NotifyVisual();
@@ -286,14 +286,14 @@ namespace DiskReport
         }
         private static long SafeLength(FileSystemInfo e) { try { return e is FileInfo fi ? fi.Length : 0; } catch { return 0; } }
 
-        // 收起已展開的子樹並釋放子節點；重展會重跑 DoMaterialize。
+        // 收起已展開的子樹並釋放子節點（放回佔位節點）；重展會重跑 DoMaterialize。
         public void ForgetChildren()
         {
             // Nodes that are not expanded return here. Clearing Materialized makes the next
             // Materialize run DoMaterialize again.
             if (!Materialized) return;
             foreach (var c in ChildNodes) c.ForgetChildren();
-            DirChildrenView.Clear(); ChildNodes = new(); Materialized = false;
+            DirChildrenView.Clear(); ViewAdd(DirChildrenView, Dummy); ChildNodes = new(); Materialized = false;
         }
     }
 }

@@ -189,7 +189,8 @@ namespace DiskReport
             if (!Materialized) return AllSubtree;
             return ChildNodes.Any(c => c.State != TriState.None);
         }
-        private bool SubtreeFullySelected => !IsDir ? Checked : ChildNodes.All(c => c.SubtreeFullySelected);  // O(子項)
+        // An unexpanded folder has no child nodes, so its own tick stands in for its subtree.
+        private bool SubtreeFullySelected => !IsDir || !Materialized ? Checked : ChildNodes.All(c => c.SubtreeFullySelected);  // O(子項)
 
         public bool IsRowChecked => State == TriState.Full;
         public void SetChecked(bool value)
@@ -338,9 +339,10 @@ namespace DiskReport
         {
             if (!Materialized) return;
             // Clears depth-first so every expanded descendant also drops its lists and reverts to
-            // unexpanded, forcing the next Materialize to read the disk again.
+            // unexpanded, with the placeholder back as its expander, forcing the next Materialize
+            // to read the disk again.
             foreach (FsNode c in ChildNodes) c.ForgetChildren();
-            DirChildrenView.Clear(); ChildNodes = new(); Materialized = false;
+            DirChildrenView.Clear(); ViewAdd(DirChildrenView, Dummy); ChildNodes = new(); Materialized = false;
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;

@@ -204,7 +204,8 @@ namespace DiskReport
         private void ExpandTreeTo(FsNode node)
         {
             var chain = new List<FsNode>();
-            for (FsNode n = node; n != null && n != Store.Instance.RootNode; n = n.Parent)
+            // The root is kept in the chain: it is the tree's only top item.
+            for (FsNode n = node; n != null; n = n.Parent)
                 chain.Insert(0, n);
             ItemsControl parent = Tree;
             foreach (var n in chain)
@@ -240,8 +241,9 @@ namespace DiskReport
             var cmp = StringComparer.CurrentCultureIgnoreCase;
             Comparison<FsNode> c = _sortCol switch
             {
-                // папки всегда выше файлов, затем по выбранной колонке
-                1 => (a, b) => a.IsDir != b.IsDir ? (a.IsDir ? -1 : 1) : cmp.Compare(a.Name, b.Name),
+                // папки всегда выше файлов, затем по выбранной колонке; for descending the folder
+                // order is inverted here, so the reversal below puts folders first again.
+                1 => (a, b) => a.IsDir != b.IsDir ? (a.IsDir == (_sortDir == ListSortDirection.Ascending) ? -1 : 1) : cmp.Compare(a.Name, b.Name),
                 2 => (a, b) => a.MTime.CompareTo(b.MTime),
                 3 => (a, b) => string.Compare(a.TypeName, b.TypeName, StringComparison.CurrentCulture),
                 4 => (a, b) => a.Size.CompareTo(b.Size),
@@ -473,11 +475,11 @@ namespace DiskReport
             if (CtxNode(sender) is not { } node) return;
             try
             {
-                // Drive roots get the /e, switch. Every path is quoted so spaces survive as one
-                // argument.
+                // Drive roots get the /e, switch and files /select, so the file is shown in its
+                // folder. Every path is quoted so spaces survive as one argument.
                 var args = node.IsPartitionRoot || node.FullPath.EndsWith(":\\")
                     ? "/e,\"" + node.FullPath + "\""
-                    : "\"" + node.FullPath + "\"";
+                    : (node.IsDir ? "\"" : "/select,\"") + node.FullPath + "\"";
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo("explorer.exe", args) { UseShellExecute = true });
             }

@@ -47,6 +47,8 @@ public partial class SettingsDialog : Window
         // While open, the dialog follows the previewed language; it stops listening once closed.
         Loc.LanguageChanged += OnLanguageChanged;
         Closed += (_, _) => Loc.LanguageChanged -= OnLanguageChanged;
+        // Closing without OK or Cancel (title bar, Alt+F4) restores the originals as Cancel does.
+        Closing += (_, _) => { if (DialogResult == null) BtnCancel_Click(this, new RoutedEventArgs()); };
         ApplyLogoEnabledState();
         ShowFavicon(_pendingFav, null);
         TxtLogoUrl.Text = settings.LogoUrl ?? "";
@@ -282,7 +284,8 @@ public partial class SettingsDialog : Window
         var rawUrl = TxtLogoUrl.Text.Trim();
         var url = LogoStore.SanitizeUrl(rawUrl);
         // Empty input is never an error. Non-empty input that SanitizeUrl rejects keeps the dialog
-        // open, but the fields above have already been written to _settings.
+        // open; the fields above are already written to _settings, and Cancel or closing the
+        // window restores them.
         if (rawUrl.Length > 0 && url == null)
         {
             ShowError(Loc.T("logo_err_url"));

@@ -125,7 +125,7 @@ public sealed class SignatureStore
             }
             else { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
         }
-        catch { json = DefaultJson(); }
+        catch { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
 
         try
         {
@@ -201,7 +201,7 @@ public sealed class SignatureStore
         string kind;
         if (t.StartsWith("hex:", StringComparison.OrdinalIgnoreCase)) { kind = "hex"; t = t[4..]; }
         else if (t.StartsWith("ascii:", StringComparison.OrdinalIgnoreCase)) { kind = "ascii"; t = t[6..]; }
-        else kind = (t.Length % 2 == 0 && t.All(c => Uri.IsHexDigit(c) || c == '?' || c == ' '))
+        else kind = (t.Replace(" ", "").Length % 2 == 0 && t.All(c => Uri.IsHexDigit(c) || c == '?' || c == ' '))
                     ? "hex" : "ascii";
 
         var pat = new List<byte?>();

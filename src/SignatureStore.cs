@@ -88,6 +88,8 @@ public sealed class SignatureStore
         {
             // Once full, puts are dropped entirely, including updates for paths already present.
             if (_d.Count >= MaxEntries) return;     // 真的超大就停止快取（仍可用）
+            // A quick result never replaces a deep one for the same path.
+            if (!r.Deep && Get(path)?.Deep == true) return;
             _d[path] = r;
         }
         public static void Remove(string path) => _d.TryRemove(path, out _);
@@ -100,6 +102,7 @@ public sealed class SignatureStore
         public string? Reason;
         public string? Actual;        // 實際偵測到的格式（不吻合時）
         public byte[] Head = Array.Empty<byte>();   // 前段原始位元組（報表供人工再核對）
+        public bool Deep;             // 以深度檢查得出
     }
 
     const string ResName = "DiskReport.Resources.file_signatures.json";
@@ -148,7 +151,7 @@ public sealed class SignatureStore
         // Resets all derived state so a Reload starts from nothing; the minimum read sizes fall
         // back to 16.
         _map.Clear(); _filtered.Clear();
-        _maxFrontDeep = _maxFrontNeed = 16; PatternCount = ExtCount = 0;
+        _maxFrontDeep = _maxFrontNeed = 16; PatternCount = ExtCount = Version = 0;
         string json;
         try
         {
@@ -157,7 +160,7 @@ public sealed class SignatureStore
             if (File.Exists(ExternalPath)) { json = File.ReadAllText(ExternalPath); SourcePath = ExternalPath; UsingExternal = true; }
             else { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
         }
-        catch { json = DefaultJson(); }
+        catch { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
 
         try
         {
@@ -226,12 +229,12 @@ public sealed class SignatureStore
         if (text.Length == 0) return null;
 
         string mode;
-        // An explicit prefix picks the mode. Otherwise, even-length text made only of hex digits,
-        // ? and spaces is hex, so "89504E47" is four bytes, while "RIFF????WEBP" falls to ASCII
-        // because R is not a hex digit.
+        // An explicit prefix picks the mode. Otherwise text made only of hex digits, ? and spaces,
+        // with an even count once spaces are dropped, is hex, so "89504E47" and "89 50 4E 47" are
+        // four bytes, while "RIFF????WEBP" falls to ASCII because R is not a hex digit.
         if (text.StartsWith("hex:", StringComparison.OrdinalIgnoreCase)) { mode = "hex"; text = text[4..]; }
         else if (text.StartsWith("ascii:", StringComparison.OrdinalIgnoreCase)) { mode = "ascii"; text = text[6..]; }
-        else mode = text.Length % 2 == 0 && text.All(c => Uri.IsHexDigit(c) || c == '?' || c == ' ') ? "hex" : "ascii";
+        else mode = text.Replace(" ", "").Length % 2 == 0 && text.All(c => Uri.IsHexDigit(c) || c == '?' || c == ' ') ? "hex" : "ascii";
 
         var pat = new List<byte?>();
         if (mode == "hex")
@@ -299,7 +302,7 @@ public sealed class SignatureStore
     /// <summary>isLink: 呼叫端已知此項為重新分析點／符號連結 → 直接判「不核驗」，不開檔。</summary>
     public Result Verify(string path, bool deep, long knownSize, bool isLink)
     {
-        var r = new Result();
+        var r = new Result { Deep = deep };
         // Links are reported Unknown without opening the file, and this early return skips the
         // cache.
         if (isLink) { r.Status = HdrStatus.Unknown; r.Reason = Loc.T("hdr_reason_link"); return r; }
@@ -347,9 +350,9 @@ public sealed class SignatureStore
             else
             {
                 r.Status = HdrStatus.Fail;
-                // The too-short reason cites the shortest pattern length: with rules of 4 and 8
-                // bytes and 3 bytes read, it reports 4.
-                int maxSpan = sigs.Min(x => x.Pat.Length);
+                // The too-short reason cites the fewest bytes a rule needs, its offset included for
+                // front rules: with rules of 4 and 8 bytes and 3 bytes read, it reports 4.
+                int maxSpan = sigs.Min(x => x.Offset < 0 ? x.Pat.Length : x.Span);
                 r.Reason = read < maxSpan ? Loc.Fmt("hdr_reason_tooshort", maxSpan) : Loc.T("hdr_reason_mismatch");
                 r.Actual = Guess(path, deep);
             }

@@ -106,7 +106,7 @@ namespace DiskReport
                             if ((e.Attributes & FileAttributes.Directory) != 0)
                             {
                                 dirs++;
-                                stk.Push(e.FullName);
+                                if ((e.Attributes & FileAttributes.ReparsePoint) == 0) stk.Push(e.FullName);   // link 不往內走
                             }
                             else { files++; try { if (e is FileInfo fi) bytes += fi.Length; } catch { } }
                         }

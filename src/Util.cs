@@ -72,7 +72,7 @@ public static class WinPath
     {
         if (string.IsNullOrEmpty(path) || path.StartsWith(@"\\?\")) return false;
         foreach (var c in path.Split('\\', '/'))
-            if (c.Length > 0 && !c.EndsWith(":") && IsReservedName(c)) return true;
+            if (c.Length > 0 && c is not ("." or "..") && !c.EndsWith(":") && IsReservedName(c)) return true;
         return false;
     }
 

@@ -101,6 +101,10 @@ public class SignatureStoreTests
         Assert.Equal((byte)0x57, wild.Pat[8]);
         Assert.Equal(0, wild.Offset);
 
+        // Hex written with spaces between the bytes is still hex.
+        var spaced = SignatureStore.Parse("89 50 4E 47")!;
+        Assert.Equal(new byte?[] { 0x89, 0x50, 0x4E, 0x47 }, spaced.Pat);
+
         var at = SignatureStore.Parse("ascii:ftyp @4")!;
         Assert.Equal(4, at.Offset);
         Assert.Equal(8, at.Span);
