@@ -370,7 +370,7 @@ public static class ExportService
         lastPrefetchTick = 0;
         // nextId before enumerate equals the id walk assigns to that root, since the root is the
         // first node walked.
-        foreach (var ru0 in roots) { int rid = nextId; rootIds.Add(rid); enumerate(ru0, -1, 0); }
+        foreach (var root in roots) { rootIds.Add(nextId); enumerate(root, -1, 0); }
         w.Write("],\"ic\":{");
         bool fi = true;
         foreach (var kv in icons)

@@ -114,7 +114,7 @@ namespace DiskReport
         /// </summary>
         private (sbyte St, string? Reason, string? Actual, byte[]? Head) HdrResolved()
         {
-            if (HdrSt != (sbyte)-1) return (HdrSt, HdrReason, HdrActual, HdrBytes);
+            if (HdrSt != -1) return (HdrSt, HdrReason, HdrActual, HdrBytes);
             if (!IsDir) { var r = SignatureStore.Cache.Get(FullPath); if (r != null) return ((sbyte)r.Status, r.Reason, r.Actual, r.Head); }
             return (-1, null, null, null);
         }
@@ -126,7 +126,7 @@ namespace DiskReport
         /// </summary>
         public string HdrText => HdrResolved().St switch { 1 => Loc.T("hdr_pass"), 0 => Loc.T("hdr_fail"), 2 => Loc.T("hdr_unknown"), 3 => Loc.T("hdr_err"), _ => Loc.T("hdr_none") };
         public Brush HdrBrush => HdrResolved().St switch { 1 => Brushes.ForestGreen, 0 => Brushes.Firebrick, 2 => Brushes.Gray, 3 => Brushes.DarkOrange, _ => Brushes.LightSteelBlue };
-        public Visibility HdrVisible => HdrResolved().St == (sbyte)-1 ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility HdrVisible => HdrResolved().St == -1 ? Visibility.Collapsed : Visibility.Visible;
         public Visibility HdrOkVisible   => HdrResolved().St == 1 ? Visibility.Visible : Visibility.Collapsed;
         public Visibility HdrBadVisible  => HdrResolved().St == 0 ? Visibility.Visible : Visibility.Collapsed;
         public Visibility HdrWarnVisible => HdrResolved().St == 3 ? Visibility.Visible : Visibility.Collapsed;

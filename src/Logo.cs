@@ -108,8 +108,8 @@ namespace DiskReport
                     bi.EndInit();
                     bi.Freeze();
                     d.Image = bi;
-                    d.Width = (int)bi.PixelWidth;
-                    d.Height = (int)bi.PixelHeight;
+                    d.Width = bi.PixelWidth;
+                    d.Height = bi.PixelHeight;
                 }
 
                 // The URI carries the original file bytes, not a re-encoded copy.
@@ -170,8 +170,8 @@ namespace DiskReport
                 bi.EndInit();
                 bi.Freeze();
                 d.Image = bi;
-                d.Width = (int)bi.PixelWidth;
-                d.Height = (int)bi.PixelHeight;
+                d.Width = bi.PixelWidth;
+                d.Height = bi.PixelHeight;
             }
             d.DataUri = "data:image/" + m.Groups[2].Value.ToLowerInvariant() + ";base64," + b64;
             return d;

@@ -599,7 +599,7 @@ namespace DiskReport
                             else if (!(isRoot && topOnly)) Walk(ch, false);
                         }
                     }
-                    Walk(node!, true);
+                    Walk(node, true);
                     // The final report with an empty path shows complete totals even if the last
                     // files fell inside the 120 ms throttle window.
                     win.UpdateHeader(done, ok, bad, unk, er, "");
