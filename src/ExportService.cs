@@ -232,7 +232,7 @@ public static class ExportService
                     n.HdrActual = cachedHdr.Actual;
                     n.HdrBytes = cachedHdr.Head;
                 }
-                else if (n.HdrSt == -1 && (headerScope == 0 || depth <= 1))
+                else if (n.HdrSt == (sbyte)HdrStatus.Unchecked && (headerScope == 0 || depth <= 1))
                 {
                     var res = SignatureStore.Instance.Verify(n.FullPath, headerDeep, -1, n.IsLink);
                     n.HdrSt = (sbyte)res.Status;
@@ -242,7 +242,7 @@ public static class ExportService
                 }
             }
             // Folders: own glyph, no content check
-            if (headerCheck && n.IsDir) n.HdrSt = 2;
+            if (headerCheck && n.IsDir) n.HdrSt = (sbyte)HdrStatus.Unknown;
 
             string extKey = n.IsDir ? "*" : Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant();
             // Partition roots get a per-drive key, so each drive shows its own icon; all other

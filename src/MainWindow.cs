@@ -561,10 +561,10 @@ namespace DiskReport
                         if (_settings.HeaderParallel && _settings.HeaderThreads > 1)
                         {
                             List<FsNode> pending = null;
-                            // Only direct files with no status yet (HdrSt == -1) and no cache
+                            // Only direct files with no status yet (HdrStatus.Unchecked) and no cache
                             // entry go to the parallel pre-pass.
                             foreach (var c in children)
-                                if (!c.IsDir && !c.IsDummy && c.HdrSt == -1 && SignatureStore.Cache.Get(c.FullPath) == null)
+                                if (!c.IsDir && !c.IsDummy && c.HdrSt == (sbyte)HdrStatus.Unchecked && SignatureStore.Cache.Get(c.FullPath) == null)
                                     (pending ??= new()).Add(c);
                             // With fewer than 4 such files the pre-pass is skipped and the loop
                             // below checks them one by one. Threads are capped at min(16,
@@ -638,8 +638,8 @@ namespace DiskReport
             CollectTargets(node, false, targets);
             foreach (var t in targets)
             {
-                // -1 marks "not checked", the same value the parallel pre-pass looks for.
-                t.HdrSt = -1; t.HdrReason = null; t.HdrActual = null; t.HdrBytes = null;
+                // Back to "not checked", the status the parallel pre-pass looks for.
+                t.HdrSt = (sbyte)HdrStatus.Unchecked; t.HdrReason = null; t.HdrActual = null; t.HdrBytes = null;
                 SignatureStore.Cache.Remove(t.FullPath);
                 t.NotifyHeader();
             }
