@@ -372,19 +372,19 @@ public static class ExportService
         // first node walked.
         foreach (var root in roots) { rootIds.Add(nextId); enumerate(root, -1, 0); }
         w.Write("],\"ic\":{");
-        bool fi = true;
+        bool firstIcon = true;
         foreach (var kv in icons)
         {
-            if (!fi) w.Write(",");
-            fi = false;
+            if (!firstIcon) w.Write(",");
+            firstIcon = false;
             w.Write(JsonStr(kv.Key)); w.Write(":"); w.Write(JsonStr(kv.Value));
         }
         w.Write("},\"et\":{");
-        bool ftn = true;
+        bool firstType = true;
         foreach (var kv in typeNames)
         {
-            if (!ftn) w.Write(",");
-            ftn = false;
+            if (!firstType) w.Write(",");
+            firstType = false;
             w.Write(JsonStr(kv.Key)); w.Write(":"); w.Write(JsonStr(kv.Value));
         }
         w.Write("},\"r\":[");

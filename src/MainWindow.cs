@@ -353,28 +353,28 @@ namespace DiskReport
             _ctxNode = node;
             var cm = new ContextMenu();
             cm.Opened += CtxMenu_Opened;
-            Be("open", Ctx_Open_Click);
+            AddItem("open", Ctx_Open_Click);
             if (treeMenu)
             {
-                Be("expand", Ctx_Expand_Click);
-                Be("collapse", Ctx_Collapse_Click);
+                AddItem("expand", Ctx_Expand_Click);
+                AddItem("collapse", Ctx_Collapse_Click);
             }
             cm.Items.Add(new Separator());
-            Be("check", Ctx_Check_Click);
-            Be("uncheck", Ctx_Uncheck_Click);
+            AddItem("check", Ctx_Check_Click);
+            AddItem("uncheck", Ctx_Uncheck_Click);
             if (treeMenu)
             {
                 cm.Items.Add(new Separator());
-                Be("refresh", Ctx_Refresh_Click);
+                AddItem("refresh", Ctx_Refresh_Click);
             }
-            Be("copy", Ctx_Copy_Click);
-            Be("reveal", Ctx_Reveal_Click);
+            AddItem("copy", Ctx_Copy_Click);
+            AddItem("reveal", Ctx_Reveal_Click);
             cm.Items.Add(new Separator());
-            Be("hdr", Ctx_Hdr_Click);
-            Be("hdr_clear", Ctx_HdrClear_Click);
+            AddItem("hdr", Ctx_Hdr_Click);
+            AddItem("hdr_clear", Ctx_HdrClear_Click);
             return cm;
 
-            void Be(string key, RoutedEventHandler h)
+            void AddItem(string key, RoutedEventHandler h)
             {
                 var mi = new MenuItem { Header = Loc.T("ctx_" + key), Tag = key };
                 mi.Click += h;

@@ -250,15 +250,15 @@ public partial class SettingsDialog : Window
         _pendingFav = path;
         TxtFavPath.Text = path;
         TxtFavStatus.Text = Loc.Fmt("settings_logo_applied", path) + (result.Width > 0 ? $"  ({result.Width}×{result.Height})" : "");
-        var t = LogoStore.SquareFaviconDataUri(result, 64);
+        var favUri = LogoStore.SquareFaviconDataUri(result, 64);
         bool shownFav = false;
-        if (t != null)
+        if (favUri != null)
         {
             try
             {
                 var b = new System.Windows.Media.Imaging.BitmapImage();
                 b.BeginInit(); b.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                b.UriSource = new Uri(t);
+                b.UriSource = new Uri(favUri);
                 b.EndInit(); b.Freeze();
                 ImgFavPreview.Source = b; shownFav = true;
             }

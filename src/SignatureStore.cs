@@ -352,8 +352,8 @@ public sealed class SignatureStore
                 r.Status = HdrStatus.Fail;
                 // The too-short reason cites the fewest bytes a rule needs, its offset included for
                 // front rules: with rules of 4 and 8 bytes and 3 bytes read, it reports 4.
-                int maxSpan = sigs.Min(x => x.Offset < 0 ? x.Pat.Length : x.Span);
-                r.Reason = read < maxSpan ? Loc.Fmt("hdr_reason_tooshort", maxSpan) : Loc.T("hdr_reason_mismatch");
+                int minSpan = sigs.Min(x => x.Offset < 0 ? x.Pat.Length : x.Span);
+                r.Reason = read < minSpan ? Loc.Fmt("hdr_reason_tooshort", minSpan) : Loc.T("hdr_reason_mismatch");
                 r.Actual = Guess(path, deep);
             }
             // Exceptions jump to the catch below, so ReadError results are never cached.
