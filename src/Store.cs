@@ -60,12 +60,12 @@ namespace DiskReport
                 if (n.AggKnown) { files = n.AggFiles; dirs += n.AggDirs; bytes = n.AggBytes; }
                 return;
             }
-            bool trav = false;
+            bool anyTicked = false;
             // An expanded folder sums the cached contributions of children with any tick, then
             // counts at least one folder if it or anything under it is ticked: two ticked files of
             // 10 and 20 bytes give (2, 1, 30).
-            if (n.Materialized) foreach (FsNode ch in n.ChildNodes) if (ch.State != TriState.None) { trav = true; files += ch.ConFiles; dirs += ch.ConDirs; bytes += ch.ConBytes; }
-            if ((n.Checked || n.AllSubtree) || trav) dirs = Math.Max(dirs, 1);
+            if (n.Materialized) foreach (FsNode ch in n.ChildNodes) if (ch.State != TriState.None) { anyTicked = true; files += ch.ConFiles; dirs += ch.ConDirs; bytes += ch.ConBytes; }
+            if (n.Checked || n.AllSubtree || anyTicked) dirs = Math.Max(dirs, 1);
         }
 
         internal void ApplyChangeFrom(FsNode n)
