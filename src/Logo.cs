@@ -323,11 +323,7 @@ namespace DiskReport
             if (!u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                 !u.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 return null;
-            try
-            {
-                Uri p = new Uri(u);
-                return p.AbsoluteUri;
-            }
+            try { return new Uri(u).AbsoluteUri; }
             catch { return null; }
         }
 
