@@ -105,7 +105,7 @@ namespace DiskReport
         // 此列是否完整勾選（State 為 Full）。
         public bool IsRowChecked => State == TriState.Full;
         /// <summary>
-        /// 此資料夾的子項是否（遞迴）全部已選；未展開的資料夾沒有子項 → 看自己的 Checked。檔案看自己的 Checked。
+        /// 此資料夾的子項是否（遞迴）全部已選；未展開的資料夾沒有子項 → 與檔案一樣看自己的 Checked。
         /// </summary>
         private bool SubtreeFullySelected => IsDir && Materialized
             ? ChildNodes.All(c => c.SubtreeFullySelected)

@@ -113,6 +113,7 @@ public sealed class SignatureStore
         _map.Clear(); _filtered.Clear();
         _maxFrontDeep = _maxFrontNeed = 16;
         PatternCount = ExtCount = 0;
+        SourcePath = "(內嵌)"; UsingExternal = false;
         string json;
         try
         {
@@ -123,9 +124,9 @@ public sealed class SignatureStore
                 SourcePath = ExternalPath;
                 UsingExternal = true;
             }
-            else { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
+            else json = DefaultJson();
         }
-        catch { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
+        catch { json = DefaultJson(); }
 
         try
         {

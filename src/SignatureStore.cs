@@ -152,15 +152,16 @@ public sealed class SignatureStore
         // back to 16.
         _map.Clear(); _filtered.Clear();
         _maxFrontDeep = _maxFrontNeed = 16; PatternCount = ExtCount = Version = 0;
+        SourcePath = "(內嵌)"; UsingExternal = false;
         string json;
         try
         {
-            // The external file wins whenever it exists; if reading it throws, the embedded JSON
-            // is used instead.
+            // The external file wins whenever it exists, and only a successful read switches the
+            // source to it; if reading it throws, the embedded JSON is used instead.
             if (File.Exists(ExternalPath)) { json = File.ReadAllText(ExternalPath); SourcePath = ExternalPath; UsingExternal = true; }
-            else { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
+            else json = DefaultJson();
         }
-        catch { json = DefaultJson(); SourcePath = "(內嵌)"; UsingExternal = false; }
+        catch { json = DefaultJson(); }
 
         try
         {
